@@ -1,0 +1,12 @@
+namespace MicDock.Host.Services;
+
+public enum MicRoute
+{
+    /// <summary>
+    /// Explicit values keep the routes stable if they are stored or compared as numbers.
+    /// </summary>
+    MicDock = 0,
+    VbCable = 1,
+    Fallback = 2,
+    None = 3,
+}
