@@ -11,6 +11,7 @@ using System.Windows.Threading;
 using MicDock.Host.Audio;
 using MicDock.Host.Resources;
 using MicDock.Host.Services;
+using MicDock.Host.Views;
 using PhoneLink.Core;
 using QRCoder;
 
@@ -369,12 +370,12 @@ public partial class MainWindow : Window
         _request = null; _requestFp = null; _requestCode = null;
         var text = r.Outcome switch
         {
-            PairingOutcome.Approved => L.Format("Pair_Done", r.DeviceName),
-            PairingOutcome.CodeMismatch => L.Get("Pair_Mismatch"),
-            PairingOutcome.Cancelled => null,
+            PairingOutcome.Paired => L.Format("Pair_Done", r.DeviceName),
+            PairingOutcome.Rejected => L.Get("Pair_Mismatch"),
+            PairingOutcome.CancelledOnPc => null,
             _ => L.Get("Pair_Rejected"),
         };
-        if (r.Outcome == PairingOutcome.Approved) _pairOpen = false;
+        if (r.Outcome == PairingOutcome.Paired) _pairOpen = false;
         else if (text is not null) _pairOpen = true;
         PairResult.Text = text ?? "";
         PairResult.Visibility = text is null ? Visibility.Collapsed : Visibility.Visible;
@@ -441,7 +442,7 @@ public partial class MainWindow : Window
         {
             var r = await CableInstaller.DownloadAndRunOfficialInstallerAsync(stage =>
                 Dispatcher.BeginInvoke(() => btn.Content = stage == "running" ? L.Get("Apps_InstallRunning") : L.Get("Apps_Installing")));
-            if (r.Outcome is CableInstallOutcome.TimedOutWaitingForDevice or CableInstallOutcome.FailedToStart or CableInstallOutcome.OperationCancelled)
+            if (r.Outcome is CableInstallOutcome.TimedOutWaitingForDevice or CableInstallOutcome.LaunchFailed or CableInstallOutcome.CancelledByUser)
                 MessageBox.Show(this, L.Format("Apps_InstallFailed", r.Detail ?? r.Outcome.ToString()), "MicDock",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
         }
@@ -464,6 +465,10 @@ public partial class MainWindow : Window
     }
 
     void OnUsbToggled(Object sender, RoutedEventArgs e) => _svc.SetUsbAutoForward(UsbSwitch.IsChecked == true);
+
+    void OnAiToggled(Object sender, RoutedEventArgs e) => _ = _svc.Voice.SetAiAsync(AiSwitch.IsChecked == true);
+
+    void OnSpeakerToggled(Object sender, RoutedEventArgs e) => _ = _svc.Voice.SetSpeakerAsync(SpeakerSwitch.IsChecked == true);
 
     void OnCopyReport(Object sender, RoutedEventArgs e)
     {

@@ -184,7 +184,13 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         catch (FramingException e) { PhoneLinkLog.Warn("Link closed, bad frame: " + e.Message); }
         catch (Exception e) when (e is IOException or ObjectDisposedException or OperationCanceledException or JsonException) { }
         catch (Exception e) { PhoneLinkLog.Error("link", e); }
-        finally { EndLink(s); }
+        finally
+        {
+            // A peer still being made after pairing is finished first, so modules hear of a
+            // disconnect only after the connect.
+            await s.PeerReady.ConfigureAwait(false);
+            EndLink(s);
+        }
     }
 
     private static Hello? ParseHello(ReadOnlyMemory<byte> json)
@@ -221,7 +227,6 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     {
         var h = s.Hello;
         var peer = new PeerContext(s.Conn, h.Name, h.Model, h.App, h.Caps);
-        s.Peer = peer;
         _opt.Pins.Touch(peer.Fingerprint, h.Name);
         var caps = new Dictionary<string, int>();
         foreach (var m in _opt.Modules)
@@ -231,6 +236,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
                 foreach (var (k, v) in extra.ExtraCaps) caps[k] = v;
         }
         await s.Conn.SendJsonAsync(new { type = "hello", name = PcName, fingerprint = _opt.Identity.Fingerprint, caps }, ct).ConfigureAwait(false);
+        s.Peer = peer;
         foreach (var m in _opt.Modules)
         {
             try { await m.OnPeerConnectedAsync(peer, ct).ConfigureAwait(false); }

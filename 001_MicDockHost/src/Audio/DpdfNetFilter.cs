@@ -287,9 +287,9 @@ public sealed class DpdfNetFilter : IVoiceFilter, IDisposable
             // input is more than 20 dB below it.
             if (levelDb > _levelDb) _levelDb += 0.05f * (levelDb - _levelDb);
             else if (levelDb > _levelDb - 20) _levelDb += 0.003f * (levelDb - _levelDb);
-            var target = Math.Clamp(_opt.LevelTargetDb - _levelDb, _opt.LevelMinGainDb, _opt.LevelMaxGainDb);
+            var gainTarget = Math.Clamp(_opt.LevelTargetDb - _levelDb, _opt.LevelMinGainDb, _opt.LevelMaxGainDb);
             // The applied gain moves by at most 0.5 dB per hop.
-            _gainDb += Math.Clamp(target - _gainDb, -0.5f, 0.5f);
+            _gainDb += Math.Clamp(gainTarget - _gainDb, -0.5f, 0.5f);
         }
         else _gainDb = 0;   // leveling off
         var g = MathF.Pow(10, _gainDb / 20);

@@ -11,4 +11,5 @@ public enum CableInstallOutcome
     DownloadFailed = 3,
     HashMismatch = 4,
     LaunchFailed = 5,
+    TimedOutWaitingForDevice = 6,
 }

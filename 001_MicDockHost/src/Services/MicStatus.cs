@@ -1,5 +1,6 @@
 using MicDock.Host.Audio;
 using MicDock.Host.Resources;
+using PhoneLink.Core;
 
 namespace MicDock.Host.Services;
 
