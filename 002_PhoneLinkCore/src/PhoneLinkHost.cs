@@ -279,7 +279,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         {
             LinkChannel? ch = null;
             if (msg.TryGetProperty("id", out var id) && id.TryGetByte(out var n))
-                lock (s.Channels) if (s.Channels.Remove(n, out ch)) { }
+                lock (s.Channels) s.Channels.Remove(n, out ch);
             ch?.MarkClosed();
         }
         else if (ModuleFor(type) is IPhoneLinkMessageHandler handler)
@@ -311,8 +311,8 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         _ = Task.Run(async () =>
         {
             try { await module.OnChannelAsync(peer, ch, ct).ConfigureAwait(false); }
-            catch (Exception e) when (e is not OperationCanceledException) { PhoneLinkLog.Error($"channel {name}", e); }
             catch (OperationCanceledException) { }
+            catch (Exception e) { PhoneLinkLog.Error($"channel {name}", e); }
             finally
             {
                 lock (s.Channels) if (s.Channels.TryGetValue(id, out var cur) && cur == ch) s.Channels.Remove(id);
