@@ -89,13 +89,19 @@ public sealed class VoiceOutput : IDisposable
             // A late event from an output already replaced by a newer Open is ignored.
             if (!Equals(sender, _out))
                 return;
-            try
+            // This runs on the output's own playback thread, which Dispose waits for: it is
+            // disposed on the pool so this handler returns.
+            var failed = _out;
+            ThreadPool.QueueUserWorkItem(_ =>
             {
-                _out?.Dispose();
-            }
-            catch
-            {
-            }
+                try
+                {
+                    failed?.Dispose();
+                }
+                catch
+                {
+                }
+            });
 
             _out = null;
             DeviceId = null;

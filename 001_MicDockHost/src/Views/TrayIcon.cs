@@ -18,6 +18,7 @@ public sealed class TrayIcon : IDisposable
     private readonly Forms.ContextMenuStrip _menu = new();
     private IntPtr _hicon;
     private (LampState Lamp, bool Dark)? _drawn;
+    private bool _disposed;
 
     public TrayIcon(MicDockService svc, MainWindow win)
     {
@@ -47,9 +48,11 @@ public sealed class TrayIcon : IDisposable
     /// <summary>Shows a balloon from the icon.</summary>
     public void Toast(string title, string body) => _icon.ShowBalloonTip(5000, title, body, Forms.ToolTipIcon.None);
 
-    /// <summary>Brings the tooltip and the lamp up to date; the icon is redrawn only when its look changes.</summary>
+    /// <summary>Brings the tooltip and the lamp up to date; the icon is redrawn only when its look
+    /// changes. Does nothing once disposed: the window still calls it while the app quits.</summary>
     public void Refresh()
     {
+        if (_disposed) return;
         var st = MicStatus.From(_svc);
         var tip = "MicDock · " + st.Title;
         _icon.Text = tip.Length <= 127 ? tip : tip[..127];   // the shell's limit
@@ -66,6 +69,7 @@ public sealed class TrayIcon : IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         _icon.Visible = false;
         _icon.Dispose();
         _menu.Dispose();
