@@ -8,11 +8,10 @@ public sealed class PeerContext
 {
     private readonly LinkConnection _conn;
 
-    internal PeerContext(LinkConnection conn, string name, string model, string appVersion,
-        IReadOnlyDictionary<string, int> capabilities)
+    internal PeerContext(LinkConnection conn, string name, string model, string appVersion)
     {
         _conn = conn;
-        Name = name; Model = model; AppVersion = appVersion; Capabilities = capabilities;
+        Name = name; Model = model; AppVersion = appVersion;
         // adb reverse delivers a phone on USB from this PC's own loopback.
         Transport = conn.RemoteEndPoint is { } ep && IPAddress.IsLoopback(ep.Address) ? LinkTransport.Usb : LinkTransport.Wifi;
     }
@@ -22,8 +21,6 @@ public sealed class PeerContext
     public string Model { get; }
     public string AppVersion { get; }
     public LinkTransport Transport { get; }
-    public IReadOnlyDictionary<string, int> Capabilities { get; }
-    public IPEndPoint? RemoteEndPoint => _conn.RemoteEndPoint;
 
     internal LinkConnection Connection => _conn;
 

@@ -149,7 +149,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
         public readonly Dictionary<byte, LinkChannel> Channels = new();
     }
 
-    private sealed record Hello(string Name, string Model, string App, Dictionary<string, int> Caps, string? Token);
+    private sealed record Hello(string Name, string Model, string App, string? Token);
 
     private async Task RunLinkAsync(TcpClient tcp, CancellationToken ct)
     {
@@ -200,11 +200,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
             using var doc = JsonDocument.Parse(json);
             var r = doc.RootElement;
             if (r.ValueKind != JsonValueKind.Object || Str(r, "type") != "hello") return null;
-            var caps = new Dictionary<string, int>();
-            if (r.TryGetProperty("caps", out var c) && c.ValueKind == JsonValueKind.Object)
-                foreach (var p in c.EnumerateObject())
-                    if (p.Value.TryGetInt32(out var v)) caps[p.Name] = v;
-            return new Hello(Str(r, "name") ?? "Phone", Str(r, "model") ?? "", Str(r, "app") ?? "", caps, Str(r, "token"));
+            return new Hello(Str(r, "name") ?? "Phone", Str(r, "model") ?? "", Str(r, "app") ?? "", Str(r, "token"));
         }
         catch (JsonException) { return null; }
     }
@@ -226,7 +222,7 @@ public sealed class PhoneLinkHost : IAsyncDisposable
     private async Task BecomePeerAsync(Session s, CancellationToken ct)
     {
         var h = s.Hello;
-        var peer = new PeerContext(s.Conn, h.Name, h.Model, h.App, h.Caps);
+        var peer = new PeerContext(s.Conn, h.Name, h.Model, h.App);
         _opt.Pins.Touch(peer.Fingerprint, h.Name);
         var caps = new Dictionary<string, int>();
         foreach (var m in _opt.Modules)

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using PhoneLink.Core;
 
 namespace PhoneLink.Core.Tests;
@@ -44,11 +43,10 @@ public sealed class AdbReverseHelperTests : IDisposable
 
         Assert.Equal(new UsbDevice("R1", UsbDeviceState.Ready, "device", true), helper.Devices[0]);
         Assert.Equal(new UsbDevice("U1", UsbDeviceState.Unauthorized, "unauthorized", false), helper.Devices[1]);
-        Assert.Equal($"R1 tcp:{PhonePort} tcp:{PcPort}", StubAdb("-s", "R1", "reverse", "--list"));
-        Assert.DoesNotContain("U1", File.ReadAllText(Path.Combine(_dir, "reverse")));
+        Assert.Equal([$"R1 tcp:{PhonePort} tcp:{PcPort}"], Rules());
 
         helper.Dispose();
-        Assert.Equal("", StubAdb("-s", "R1", "reverse", "--list"));
+        Assert.Empty(Rules());
     }
 
     [Fact]
@@ -60,8 +58,7 @@ public sealed class AdbReverseHelperTests : IDisposable
         Assert.True(await WaitFor(() => helper.Devices.Any(d => d.Serial == "B2" && d.Forwarded)));
 
         Assert.False(helper.Devices.Single(d => d.Serial == "A1").Forwarded);
-        Assert.Equal("", StubAdb("-s", "A1", "reverse", "--list"));
-        Assert.Equal($"B2 tcp:{PhonePort} tcp:{PcPort}", StubAdb("-s", "B2", "reverse", "--list"));
+        Assert.Equal([$"B2 tcp:{PhonePort} tcp:{PcPort}"], Rules());
     }
 
     [Fact]
@@ -103,15 +100,6 @@ public sealed class AdbReverseHelperTests : IDisposable
         return true;
     }
 
-    /// <summary>Runs the stand-in directly, as a person checking the phone would run adb.</summary>
-    private static string StubAdb(params string[] args)
-    {
-        var psi = new ProcessStartInfo("adb") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEnd().Trim();
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
-        return output;
-    }
+    /// <summary>The reverse rules the stand-in keeps, one "SERIAL tcp:REMOTE tcp:LOCAL" each.</summary>
+    private string[] Rules() => File.ReadAllLines(Path.Combine(_dir, "reverse"));
 }

@@ -2,7 +2,7 @@ using System.Text;
 
 namespace PhoneLink.Core.Tests;
 
-/// <summary>Issue 2: the link through the real host, TLS, PinStore and a test module.</summary>
+/// <summary>The link through the real host, TLS, PinStore and a test module.</summary>
 public sealed class LinkTests
 {
     static async Task<TestPhone> Pinned(Rig rig)

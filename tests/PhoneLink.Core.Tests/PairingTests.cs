@@ -1,6 +1,6 @@
 namespace PhoneLink.Core.Tests;
 
-/// <summary>Issue 3: pairing over a real TLS link on loopback, through the real host and PinStore.</summary>
+/// <summary>Pairing over a real TLS link on loopback, through the real host and PinStore.</summary>
 public sealed class PairingTests
 {
     sealed class Watch
