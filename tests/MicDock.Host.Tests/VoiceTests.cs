@@ -60,6 +60,8 @@ public sealed class VoiceTests
         await rig.Voice.SetAiAsync(true);
         Assert.True(rig.Voice.Phones.Single().Ai);
         Assert.True((await phone.JsonAsync("voice.ai")).GetProperty("on").GetBoolean());
+        // a filter made from another model path leaves the phone's filter running
+        DpdfNetFilter.TryCreate(Path.Combine(AppContext.BaseDirectory, "Data", ".", "tiny_dpdfnet.onnx"))?.Dispose();
 
         await rig.OpenMicAsync(phone, new { rate = 16000 });
         await phone.SendToneAsync(VoiceWire.MicChannelId, 0.6);

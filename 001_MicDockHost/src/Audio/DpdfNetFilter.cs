@@ -37,8 +37,7 @@ public sealed class DpdfNetFilter : IVoiceFilter, IDisposable
     private const int Ring = 4096;
 
     private static readonly float[] H, HH, Window, Cos, Sin;
-    private static InferenceSession? _session;
-    private static string? _sessionPath;
+    private static readonly Dictionary<string, InferenceSession> Sessions = new();
     private static readonly object SessionLock = new();
     private readonly InferenceSession _model;
     private readonly DpdfNetOptions _opt;
@@ -89,13 +88,12 @@ public sealed class DpdfNetFilter : IVoiceFilter, IDisposable
         try
         {
             if (!File.Exists(modelPath)) { PhoneLinkLog.Warn("AI noise model missing: " + modelPath); return null; }
-            InferenceSession model;
+            InferenceSession? model;
             // all filters share one native session per model path
             lock (SessionLock)
             {
-                // A different model path replaces and disposes the shared session; filters made
-                // earlier still hold the old session reference.
-                if (_session is null || _sessionPath != modelPath)
+                // a session stays up for the filters made on it, whatever path comes later
+                if (!Sessions.TryGetValue(modelPath, out model))
                 {
                     using var so = new SessionOptions
                     {
@@ -113,11 +111,9 @@ public sealed class DpdfNetFilter : IVoiceFilter, IDisposable
                     {
                         m.Dispose(); PhoneLinkLog.Warn("AI noise model has unexpected inputs; using pass-through"); return null;
                     }
-                    _session?.Dispose();
-                    _session = m; _sessionPath = modelPath;
+                    Sessions[modelPath] = model = m;
                     PhoneLinkLog.Info("AI noise model loaded: " + modelPath);
                 }
-                model = _session;
             }
             return new DpdfNetFilter(model, options ?? new());
         }
