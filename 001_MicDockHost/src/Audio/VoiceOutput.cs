@@ -33,13 +33,14 @@ public sealed class VoiceOutput : IDisposable
             // leaves two consumers draining the mixer.
             CloseLocked();
             LastError = null;
+            WasapiOut? w = null;
             if (device is not null)
                 try
                 {
                     // Built before WasapiOut so the format matches the device mix format; a
                     // failure here also falls through to the silent clock.
                     var provider = new DeviceFormatProvider(_mixer, device);
-                    var w = new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: true, latency: latencyMs);
+                    w = new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: true, latency: latencyMs);
                     w.Init(provider);
                     w.PlaybackStopped += OnStopped;
                     w.Play();
@@ -59,8 +60,14 @@ public sealed class VoiceOutput : IDisposable
                     PhoneLinkLog.Error("Output open failed for " + device.FriendlyName, e);
                     try
                     {
-                        // The caller's device is disposed on failure because this class took
-                        // ownership of it.
+                        // The half-made output is unhooked and disposed, and the caller's device
+                        // too because this class took ownership of it.
+                        if (w is not null)
+                        {
+                            w.PlaybackStopped -= OnStopped;
+                            w.Dispose();
+                        }
+
                         device.Dispose();
                     }
                     catch
