@@ -27,9 +27,9 @@ public partial class MainWindow : Window
     MuteHotkey? _hotkey;
 
     PairingRequest? _request;
-    String? _requestFp, _requestCode;
-    String? _qrFor;
-    Boolean _pairOpen, _fillingOutputs;
+    string? _requestFp, _requestCode;
+    string? _qrFor;
+    bool _pairOpen, _fillingOutputs;
     LampState? _lamp;
 
     public MainWindow(MicDockService svc)
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         InitializeComponent();
 
         FlowDirection = L.IsRightToLeft ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight;
-        for (Int32 i = 0; i < Segments; i++)
+        for (int i = 0; i < Segments; i++)
         {
             _segs[i] = new Border
             {
@@ -178,10 +178,10 @@ public partial class MainWindow : Window
         // ---------- the level number is always on screen; the lamp only repaints on a state
         //            change, so the number has to update on its own
         var db = live && st.Active is { } a ? a.LevelDb : -90;
-        LevelText.Text = live ? db <= -89 ? "−∞ dB" : $"{(Int32)Math.Round(db)} dB".Replace('-', '−') : "—";
+        LevelText.Text = live ? db <= -89 ? "−∞ dB" : $"{(int)Math.Round(db)} dB".Replace('-', '−') : "—";
 
         // ---------- which segments are lit
-        var lit = live ? (Int32)Math.Clamp(Math.Round((db + 60f) / 60f * Segments), 0, Segments) : 0;
+        var lit = live ? (int)Math.Clamp(Math.Round((db + 60f) / 60f * Segments), 0, Segments) : 0;
         var green  = (Brush)FindResource("OkBrush");
         var amber  = (Brush)FindResource("AmberBrush");
         var red    = (Brush)FindResource("OnAirBrush");
@@ -225,7 +225,7 @@ public partial class MainWindow : Window
     void RefreshPhones(MicStatus st)
     {
         PhonesPanel.Children.Clear();
-        var shown = new HashSet<String>();
+        var shown = new HashSet<string>();
 
         // A phone that left a moment ago appears in both lists until the next tick; show it
         // once, above the greyed "not around right now", not twice.
@@ -272,7 +272,7 @@ public partial class MainWindow : Window
             AddPhoneRow(L.Get("Phone_NoneTitle"), L.Get("Phone_NoneSub"), "MutedBrush", null);
     }
 
-    void AddPhoneRow(String name, String sub, String iconBrush, FrameworkElement? right)
+    void AddPhoneRow(string name, string sub, string iconBrush, FrameworkElement? right)
     {
         var row = new DockPanel { Margin = new Thickness(0, 6, 0, 6) };
         if (right is not null)
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
 
     // ---------------------------------------------------------------- pairing
 
-    void OnAddPhone(Object sender, RoutedEventArgs e)
+    void OnAddPhone(object sender, RoutedEventArgs e)
     {
         _pairOpen = true;
         PairResult.Visibility = Visibility.Collapsed;
@@ -382,7 +382,7 @@ public partial class MainWindow : Window
         ShowOverlay();
     }
 
-    void OnCodeYes(Object sender, RoutedEventArgs e)
+    void OnCodeYes(object sender, RoutedEventArgs e)
     {
         if (_request is null || _requestFp is null || _requestCode is null) return;
         // Approve with the fingerprint and code that were on screen when the prompt was shown.
@@ -394,16 +394,16 @@ public partial class MainWindow : Window
         }
     }
 
-    void OnCodeNo(Object sender, RoutedEventArgs e) => _request?.Cancel();
+    void OnCodeNo(object sender, RoutedEventArgs e) => _request?.Cancel();
 
-    void OnClosePair(Object sender, RoutedEventArgs e)
+    void OnClosePair(object sender, RoutedEventArgs e)
     {
         _svc.Link.InvalidateInvite();   // a code left on screen is an open door
         _pairOpen = false;
         ShowOverlay();
     }
 
-    static System.Windows.Media.Imaging.BitmapImage MakeQr(String text)
+    static System.Windows.Media.Imaging.BitmapImage MakeQr(string text)
     {
         using var gen = new QRCodeGenerator();
         using var data = gen.CreateQrCode(text, QRCodeGenerator.ECCLevel.M);
@@ -425,16 +425,16 @@ public partial class MainWindow : Window
         _tray?.Toast(L.Format("Toast_LostTitle", l.Name), L.Get("Toast_LostBody"));
     }
 
-    void OnMakeDefault(Object sender, RoutedEventArgs e)
+    void OnMakeDefault(object sender, RoutedEventArgs e)
     {
         SoundDevices.MakeDefaultCapture(_svc.Choice.CaptureId);
         _svc.RefreshDefaultMicState();
         Refresh();
     }
 
-    void OnOpenSound(Object sender, RoutedEventArgs e) => SoundDevices.OpenSoundSettings();
+    void OnOpenSound(object sender, RoutedEventArgs e) => SoundDevices.OpenSoundSettings();
 
-    async void OnInstallCable(Object sender, RoutedEventArgs e)
+    async void OnInstallCable(object sender, RoutedEventArgs e)
     {
         var btn = (Button)sender;
         var orig = btn.Content; btn.IsEnabled = false;
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
         finally { btn.Content = orig; btn.IsEnabled = true; await Task.Run(() => _svc.RefreshOutput(true)); Refresh(); }
     }
 
-    void OnToggleAdvanced(Object sender, RoutedEventArgs e)
+    void OnToggleAdvanced(object sender, RoutedEventArgs e)
     {
         var open = AdvancedPanel.Visibility != Visibility.Visible;
         AdvancedPanel.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
@@ -458,19 +458,19 @@ public partial class MainWindow : Window
         if (open) FillOutputs();
     }
 
-    void OnOutputChanged(Object sender, SelectionChangedEventArgs e)
+    void OnOutputChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_fillingOutputs || OutputCombo.SelectedItem is not ComboBoxItem item) return;
-        _svc.SetOutputDevice(item.Tag as String);
+        _svc.SetOutputDevice(item.Tag as string);
     }
 
-    void OnUsbToggled(Object sender, RoutedEventArgs e) => _svc.SetUsbAutoForward(UsbSwitch.IsChecked == true);
+    void OnUsbToggled(object sender, RoutedEventArgs e) => _svc.SetUsbAutoForward(UsbSwitch.IsChecked == true);
 
-    void OnAiToggled(Object sender, RoutedEventArgs e) => _ = _svc.Voice.SetAiAsync(AiSwitch.IsChecked == true);
+    void OnAiToggled(object sender, RoutedEventArgs e) => _ = _svc.Voice.SetAiAsync(AiSwitch.IsChecked == true);
 
-    void OnSpeakerToggled(Object sender, RoutedEventArgs e) => _ = _svc.Voice.SetSpeakerAsync(SpeakerSwitch.IsChecked == true);
+    void OnSpeakerToggled(object sender, RoutedEventArgs e) => _ = _svc.Voice.SetSpeakerAsync(SpeakerSwitch.IsChecked == true);
 
-    void OnCopyReport(Object sender, RoutedEventArgs e)
+    void OnCopyReport(object sender, RoutedEventArgs e)
     {
         try { Clipboard.SetText(_svc.BuildSupportReport()); CopyReportText.Text = L.Get("Adv_Copied"); }
         catch (Exception ex) { PhoneLinkLog.Error("clipboard", ex); }
@@ -524,16 +524,16 @@ public partial class MainWindow : Window
         if (hwnd == IntPtr.Zero) return;
 
         var dark = App.Current.IsDark ? 1 : 0;
-        DwmSetWindowAttribute(hwnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, sizeof(Int32));
+        DwmSetWindowAttribute(hwnd, DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, sizeof(int));
 
         // Caption colours #141312 and #F2EFEB. DWM takes a COLORREF, which is BGR.
         var caption = App.Current.IsDark ? 0x121314 : 0xEBEFF2;
-        DwmSetWindowAttribute(hwnd, DWMWA_CAPTION_COLOR, ref caption, sizeof(Int32));
+        DwmSetWindowAttribute(hwnd, DWMWA_CAPTION_COLOR, ref caption, sizeof(int));
     }
 
-    const Int32 DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
-    const Int32 DWMWA_CAPTION_COLOR = 35;
+    const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
+    const int DWMWA_CAPTION_COLOR = 35;
 
-    [DllImport("dwmapi.dll")] static extern Int32 DwmSetWindowAttribute(IntPtr hwnd, Int32 attr, ref Int32 value, Int32 size);
-    [DllImport("user32.dll")] [return: MarshalAs(UnmanagedType.Bool)] static extern Boolean DestroyIcon(IntPtr hIcon);
+    [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
+    [DllImport("user32.dll")] [return: MarshalAs(UnmanagedType.Bool)] static extern bool DestroyIcon(IntPtr hIcon);
 }
