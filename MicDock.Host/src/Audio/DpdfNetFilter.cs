@@ -255,7 +255,7 @@ public sealed class DpdfNetFilter : IVoiceFilter, IDisposable
             var hi = _hiRing[(ap - LatencySamples + 2 * Gd) & (Ring - 1)];
             // Per-sample ramp over the block so gain and mix changes do not click; it reaches the
             // new value on the last sample.
-            var x = (i + 1) / 480f;
+            var x = (i + 1f) / Block;
             var g = hg0 + (hg1 - hg0) * x;
             var modelS = _wet48[i] + g * hi;
             var wt = w0 + (w1 - w0) * x;

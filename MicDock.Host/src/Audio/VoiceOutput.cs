@@ -140,8 +140,8 @@ public sealed class VoiceOutput : IDisposable
     private void ClockLoop()
     {
         // 480 samples every 10 ms matches 48 kHz, the mixer's block rate.
-        const int N = 480, tickMs = 10;
-        var block = new float[N];
+        const int tickMs = 10;
+        var block = new float[VoiceWire.FrameSamples];
         var sw = System.Diagnostics.Stopwatch.StartNew();
         long n = 0;
         while (_clockRun)
@@ -232,7 +232,7 @@ internal sealed class DeviceFormatProvider : IWaveProvider
     private readonly FloatFifo _fifo = new();
     private readonly LinearResampler _rs;
     private readonly int _channels;
-    private readonly float[] _block = new float[480];
+    private readonly float[] _block = new float[VoiceWire.FrameSamples];
     private float[] _mono = new float[1024];
 
     public DeviceFormatProvider(VoiceMixer mixer, MMDevice device)

@@ -15,7 +15,7 @@ public sealed class WavRecorder : IDisposable
     /// <summary>
     /// Sized for one 480-sample block, grown if a tap delivers more.
     /// </summary>
-    private byte[] _bytes = new byte[480 * 2];
+    private byte[] _bytes = new byte[VoiceWire.FrameSamples * 2];
     private bool _closed;
 
     public WavRecorder(VoiceMixer mixer, string path)
