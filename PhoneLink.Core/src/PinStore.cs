@@ -131,8 +131,7 @@ public sealed class PinStore
         // A deleted file means no pins, and resetting the timestamp forces a full load once it
         // reappears.
         if (!File.Exists(_path)) { _pins.Clear(); _loadedWriteUtc = default; return; }
-        var last = File.GetLastWriteTimeUtc(_path);
-        if (last == _loadedWriteUtc) return;
+        if (File.GetLastWriteTimeUtc(_path) == _loadedWriteUtc) return;
         LoadLocked();
     }
 

@@ -416,7 +416,7 @@ public sealed class DpdfNetFilter : IVoiceFilter, IDisposable
         var i = 0;
         var kv = new Vector<float>(k);
         for (; i <= n - Vector<float>.Count; i += Vector<float>.Count)
-            (new Vector<float>((ReadOnlySpan<float>)y.Slice(i)) + kv * new Vector<float>(x.Slice(i))).CopyTo(y.Slice(i));
+            (new Vector<float>(y.Slice(i)) + kv * new Vector<float>(x.Slice(i))).CopyTo(y.Slice(i));
         for (; i < n; i++) y[i] += k * x[i];
     }
 

@@ -111,7 +111,7 @@ public static class VoiceWire
 
     public static byte[] ConfigJson(int rate, int channels) =>
         JsonSerializer.SerializeToUtf8Bytes(
-            new { codec = "pcm_s16le", rate, channels = channels });
+            new { codec = "pcm_s16le", rate, channels });
 
     /// <summary>RMS level in dBFS over the block, floored at -90 for silence.</summary>
     public static float LevelDb(ReadOnlySpan<float> s)
