@@ -2,9 +2,7 @@ namespace MicDock.Host.Services;
 
 public enum CableInstallOutcome
 {
-    /// <summary>
-    /// Explicit values keep the codes stable if they are stored or compared as numbers.
-    /// </summary>
+    // Explicit values keep the codes stable if they are stored or compared as numbers.
     Installed = 0,
     AlreadyPresent = 1,
     CancelledByUser = 2,

@@ -2,9 +2,7 @@ namespace MicDock.Host.Services;
 
 public enum LampState
 {
-    /// <summary>
-    /// Explicit values keep the states stable if they are stored or compared as numbers.
-    /// </summary>
+    // Explicit values keep the states stable if they are stored or compared as numbers.
     OffAir = 0,
     OnAir = 1,
     Muted = 2,

@@ -2,9 +2,7 @@ namespace MicDock.Host.Services;
 
 public enum MicRoute
 {
-    /// <summary>
-    /// Explicit values keep the routes stable if they are stored or compared as numbers.
-    /// </summary>
+    // Explicit values keep the routes stable if they are stored or compared as numbers.
     MicDock = 0,
     VbCable = 1,
     Fallback = 2,
