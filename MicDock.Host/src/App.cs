@@ -23,7 +23,7 @@ public partial class App : Application
     public TrayIcon Tray { get; private set; } = null!;
     public new static App Current => (App)Application.Current;
 
-    /// <summary>Command-line switches, availables for everyone.</summary>
+    /// <summary>Command-line switches, available to everyone.</summary>
     public static bool StartHidden, Headless, PairingAlwaysOpen;
     public static bool? ThemeOverride;
 

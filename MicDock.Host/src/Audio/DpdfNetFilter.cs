@@ -227,7 +227,7 @@ public sealed class DpdfNetFilter : IVoiceFilter, IDisposable
         // When a bypass ends the recurrent state and histories are cleared, then 12 blocks pass
         // before wet starts rising again.
         if (_bypassBlocks > 0 && --_bypassBlocks == 0) { ResetModelSide(); _warmBlocks = 12; }
-        if (warm) ModelPath();
+        if (warm) RunModelSide();
         else Array.Clear(_wet48);
         // wet ramps in after a bypass and drops to dry at once
         var target = warm && _warmBlocks == 0 ? 1f : 0f;
@@ -265,7 +265,7 @@ public sealed class DpdfNetFilter : IVoiceFilter, IDisposable
         PushOut(o);
     }
 
-    private void ModelPath()
+    private void RunModelSide()
     {
         // decimator: 3:1 low-pass down to 16 kHz
         Array.Copy(_decBuf, Block, _decBuf, 0, Taps - 1);

@@ -44,7 +44,7 @@ public sealed class MicDockService : IAsyncDisposable
     public string PcName => Link.PcName;
 
     /// <summary>
-    /// `--loopback-only`: listen on 127.0.0.1 and do NOT advertise, so a phone on the Wi‑Fi
+    /// `--loopback`: listen on 127.0.0.1 and do NOT advertise, so a phone on the Wi‑Fi
     /// LAN never sees us. Set by the test harnesses, which drive `adb` + an ADB-forwarded socket
     /// themselves.
     /// </summary>
@@ -230,9 +230,8 @@ public sealed class MicDockService : IAsyncDisposable
 
         PhoneLinkLog.Info($"Route {choice.Route}: output {choice.RenderName ?? "(software clock)"}, apps pick \"{choice.AppMicName}\"");
 
-        // Voice is null during the first refresh in StartAsync, which runs before the module would
-        // be told anything.
-        Voice?.SetPcDeviceAsync(choice.AppMicName);
+        // The module tells the phones now and each new one on connect.
+        Voice.SetPcDeviceAsync(choice.AppMicName);
         Changed?.Invoke();
     }
 
